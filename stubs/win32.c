@@ -146,9 +146,10 @@ int AdjustTokenPrivileges(void *handle, int disableAll, void *state, uint32_t le
  * authority, then the subauthorities. */
 int ConvertStringSidToSid(const uint16_t *text, void **result)
 {
-    char *string = utf8(text), *cursor = string + 2;
+    char *string = utf8(text), *cursor = string;
     uint8_t *sid = calloc(1, 8 + 15 * 4);
     int ok = strncmp(string, "S-", 2) == 0;
+    if (ok) cursor += 2;
     sid[0] = (uint8_t)strtoul(cursor, &cursor, 10);
     uint64_t authority = *cursor == '-' ? strtoull(cursor + 1, &cursor, 10) : 0;
     for (int i = 0; i < 6; i++) sid[2 + i] = (uint8_t)(authority >> (40 - 8 * i));
