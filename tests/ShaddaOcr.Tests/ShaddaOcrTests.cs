@@ -32,13 +32,13 @@ sealed class Child
         Assert.Equal(0, child.Output.ReadByte());
         return child;
     }
-    public void Send(byte[] bytes) { Input.Write(bytes); Input.Flush(); }
     public void Send(int model, int n, int c, int h, int w, float[] data, string magic = "SOCR")
     {
         List<byte> bytes = new List<byte>(Encoding.ASCII.GetBytes(magic)) { (byte)model };
         foreach (int value in new[] { n, c, h, w }) bytes.AddRange(BitConverter.GetBytes(value));
         foreach (float value in data) bytes.AddRange(BitConverter.GetBytes(value));
-        Send(bytes.ToArray());
+        Input.Write(bytes.ToArray());
+        Input.Flush();
     }
     byte[] Read(int count)
     {
