@@ -221,14 +221,11 @@ internal static class ShaddaOcr
         }
         try
         {
-            // 0x00000A00 is LOAD_LIBRARY_SEARCH_APPLICATION_DIR combined with
-            // LOAD_LIBRARY_SEARCH_SYSTEM32, which limits later DLL searches to the executable's
-            // folder and System32.
-            if (!SetDefaultDllDirectories(0x00000A00)) { Fail(output, "dll directories"); return 1; }
+            // Limits later DLL searches to the executable's folder and System32.
+            if (!SetDefaultDllDirectories(LOAD_LIBRARY_SEARCH_APPLICATION_DIR | LOAD_LIBRARY_SEARCH_SYSTEM32)) { Fail(output, "dll directories"); return 1; }
             string libraryPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onnxruntime.dll");
             // The runtime library is loaded only from the executable's own folder, by full path.
-            // The flag value equals LOAD_WITH_ALTERED_SEARCH_PATH.
-            nint library = File.Exists(libraryPath) ? LoadLibraryEx(libraryPath, IntPtr.Zero, 0x00000008) : IntPtr.Zero;
+            nint library = File.Exists(libraryPath) ? LoadLibraryEx(libraryPath, IntPtr.Zero, LOAD_WITH_ALTERED_SEARCH_PATH) : IntPtr.Zero;
             nint getApiBase = library == IntPtr.Zero ? IntPtr.Zero : GetProcAddress(library, "OrtGetApiBase");
             if (getApiBase == IntPtr.Zero) { Fail(output, "onnxruntime.dll is missing beside shadda-ocr.exe"); return 1; }
             OrtApiBase baseApi = (OrtApiBase)Marshal.PtrToStructure(
