@@ -45,7 +45,7 @@ internal static class ShaddaOcr
     /// </summary>
     static T Fn<T>(int index) where T : class
     {
-        return (T)(object)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(api, index * IntPtr.Size), typeof(T));
+        return Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(api, index * IntPtr.Size));
     }
     /// <summary>
     /// A zero status means success. Any other status is read for its message and released before
@@ -228,11 +228,10 @@ internal static class ShaddaOcr
             nint library = File.Exists(libraryPath) ? LoadLibraryEx(libraryPath, IntPtr.Zero, LOAD_WITH_ALTERED_SEARCH_PATH) : IntPtr.Zero;
             nint getApiBase = library == IntPtr.Zero ? IntPtr.Zero : GetProcAddress(library, "OrtGetApiBase");
             if (getApiBase == IntPtr.Zero) { Fail(output, "onnxruntime.dll is missing beside shadda-ocr.exe"); return 1; }
-            OrtApiBase baseApi = (OrtApiBase)Marshal.PtrToStructure(
-                ((GetApiBaseFn)Marshal.GetDelegateForFunctionPointer(getApiBase, typeof(GetApiBaseFn)))(), typeof(OrtApiBase));
+            OrtApiBase baseApi = Marshal.PtrToStructure<OrtApiBase>(Marshal.GetDelegateForFunctionPointer<GetApiBaseFn>(getApiBase)());
             // Returns zero when the loaded library cannot provide this API version, which is
             // reported instead of calling through a null table.
-            api = ((GetApiFn)Marshal.GetDelegateForFunctionPointer(baseApi.GetApi, typeof(GetApiFn)))(ORT_API_VERSION);
+            api = Marshal.GetDelegateForFunctionPointer<GetApiFn>(baseApi.GetApi)(ORT_API_VERSION);
             if (api == IntPtr.Zero) { Fail(output, "onnxruntime.dll does not offer API version 30"); return 1; }
             Check(Fn<CreateEnvFn>(CreateEnvAt)(ORT_LOGGING_LEVEL_ERROR, "shadda-ocr", out env));
             Check(Fn<OneFn>(DisableTelemetryEventsAt)(env));
