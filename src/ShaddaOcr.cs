@@ -157,34 +157,29 @@ internal static class ShaddaOcr
     /// </summary>
     static void Answer(Stream o, int model, int n, int c, int h, int w, byte[] data)
     {
-        Model value = models[model];
+        Model selected = models[model];
         GCHandle pin = GCHandle.Alloc(data, GCHandleType.Pinned);
-        nint input = IntPtr.Zero, outputs = IntPtr.Zero, info = IntPtr.Zero;
+        nint input = IntPtr.Zero, output = IntPtr.Zero, info = IntPtr.Zero;
         try
         {
             long[] shape = new long[] { n, c, h, w };
-            Check(Fn<TensorFn>(CreateTensorWithDataAsOrtValueAt)(memory, pin.AddrOfPinnedObject(), new UIntPtr((ulong)data.Length),
-                shape, new UIntPtr(4), FLOAT, out input));
-            nint[] ins = new nint[] { value.Input };
-            nint[] inputValues = new nint[] { input };
-            nint[] names = new nint[] { value.Output };
+            Check(Fn<TensorFn>(CreateTensorWithDataAsOrtValueAt)(memory, pin.AddrOfPinnedObject(), (nuint)data.Length,
+                shape, 4, FLOAT, out input));
             nint[] results = new nint[] { IntPtr.Zero };
             // Runs with default run options, one named input and one named output. The runtime
             // fills results[0] with a new output value that this method must release.
-            Check(Fn<RunFn>(RunAt)(value.Session, IntPtr.Zero, ins, inputValues, UIntPtr.Zero + 1,
-                names, UIntPtr.Zero + 1, results));
-            outputs = results[0];
-            Check(Fn<OutFn2>(GetTensorTypeAndShapeAt)(outputs, out info));
-            UIntPtr rank;
-            Check(Fn<CountFn>(GetDimensionsCountAt)(info, out rank));
-            long[] dimensions = new long[(int)rank.ToUInt32()];
+            Check(Fn<RunFn>(RunAt)(selected.Session, IntPtr.Zero, new[] { selected.Input }, new[] { input }, 1,
+                new[] { selected.Output }, 1, results));
+            output = results[0];
+            Check(Fn<OutFn2>(GetTensorTypeAndShapeAt)(output, out info));
+            Check(Fn<CountFn>(GetDimensionsCountAt)(info, out nuint rank));
+            long[] dimensions = new long[(int)rank];
             Check(Fn<DimsFn>(GetDimensionsAt)(info, dimensions, rank));
             long count = 1;
             // Element count is the product of the dimensions, so a shape of [1, 1, 640, 480] gives
             // 307,200 elements and a 1,228,800-byte result.
             foreach (long dim in dimensions) count *= dim;
-            nint mutable;
-            Check(Fn<OutFn2>(GetTensorMutableDataAt)(outputs, out mutable));
+            Check(Fn<OutFn2>(GetTensorMutableDataAt)(output, out nint mutable));
             // Each element is copied as 4 bytes. The checked cast throws OverflowException if the
             // byte count exceeds int range, and Main reports that through Fail.
             byte[] result = new byte[checked((int)(count * 4))];
@@ -200,7 +195,7 @@ internal static class ShaddaOcr
             // Releases only what was actually created, so a failure at any Check above still frees
             // earlier objects and unpins the input.
             if (info != IntPtr.Zero) Fn<ReleaseFn>(ReleaseTensorTypeAndShapeInfoAt)(info);
-            if (outputs != IntPtr.Zero) Fn<ReleaseFn>(ReleaseValueAt)(outputs);
+            if (output != IntPtr.Zero) Fn<ReleaseFn>(ReleaseValueAt)(output);
             if (input != IntPtr.Zero) Fn<ReleaseFn>(ReleaseValueAt)(input);
             pin.Free();
         }
