@@ -77,7 +77,7 @@ internal static class ShaddaOcr
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     delegate nint RunFn(nint session, nint runOptions, nint[] inNames, nint[] inputs, nuint nIn,
         nint[] outNames, nuint nOut, nint[] outputs);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)] delegate nint OutFn2(nint p, out nint result);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)] delegate nint OneOutFn(nint p, out nint result);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)] delegate nint CountFn(nint info, out nuint count);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)] delegate nint DimsFn(nint info, long[] dims, nuint count);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)] delegate nint MemoryInfoFn(int type, int memType, out nint info);
@@ -171,7 +171,7 @@ internal static class ShaddaOcr
             Check(Fn<RunFn>(RunAt)(selected.Session, IntPtr.Zero, new[] { selected.Input }, new[] { input }, 1,
                 new[] { selected.Output }, 1, results));
             output = results[0];
-            Check(Fn<OutFn2>(GetTensorTypeAndShapeAt)(output, out info));
+            Check(Fn<OneOutFn>(GetTensorTypeAndShapeAt)(output, out info));
             Check(Fn<CountFn>(GetDimensionsCountAt)(info, out nuint rank));
             long[] dimensions = new long[(int)rank];
             Check(Fn<DimsFn>(GetDimensionsAt)(info, dimensions, rank));
@@ -179,7 +179,7 @@ internal static class ShaddaOcr
             // Element count is the product of the dimensions, so a shape of [1, 1, 640, 480] gives
             // 307,200 elements and a 1,228,800-byte result.
             foreach (long dim in dimensions) count *= dim;
-            Check(Fn<OutFn2>(GetTensorMutableDataAt)(output, out nint mutable));
+            Check(Fn<OneOutFn>(GetTensorMutableDataAt)(output, out nint mutable));
             // Each element is copied as 4 bytes. The checked cast throws OverflowException if the
             // byte count exceeds int range, and Main reports that through Fail.
             byte[] result = new byte[checked((int)(count * 4))];
