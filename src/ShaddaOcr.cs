@@ -308,14 +308,17 @@ internal static class Narrow
     /// to the system with its Marshal.SizeOf size.
     /// </summary>
     struct BASIC {
-        public long a, b;
+        public long PerProcessUserTimeLimit, PerJobUserTimeLimit;
         public uint LimitFlags;
         public nuint MinWs, MaxWs;
         public uint ActiveProcessLimit;
         public nuint Affinity;
         public uint Priority, Scheduling;
     }
-    struct IO_COUNTERS { public ulong a, b, c, d, e, f; }
+    struct IO_COUNTERS {
+        public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount,
+            ReadTransferCount, WriteTransferCount, OtherTransferCount;
+    }
     struct EXTENDED {
         public BASIC Basic;
         public IO_COUNTERS Io;
